@@ -207,7 +207,7 @@ namespace WelvoLix
             return material;
         }
 
-        internal static Material MakeMaterial(Color color, bool emissive, Material template)
+        internal static Material MakeMaterial(Color color, bool emissive, Material template = null)
         {
             // Prefers URP Lit, then built-in Standard, then Unlit/Color. The template's shader is
             // used only when none of these is found.

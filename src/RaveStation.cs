@@ -348,7 +348,7 @@ namespace WelvoLix
                     AudioClip loaded = null;
                     // UnityWebRequest needs a file URI, so the path is made absolute first.
                     var uri = new Uri(Path.GetFullPath(path)).AbsoluteUri;
-                    var www = UnityWebRequestMultimedia.GetAudioClip(uri, AudioType.MPEG);
+                    var www = UnityWebRequestMultimedia.GetAudioClip(uri, AudioType.OGGVORBIS);
                     using (www)
                     {
                         ((DownloadHandlerAudioClip)www.downloadHandler).compressed = true;

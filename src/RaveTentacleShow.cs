@@ -203,7 +203,7 @@ namespace WelvoLix
         public void Init(int index)
         {
             var color = RavePalette.Colors[Mathf.Clamp(index, 0, RavePalette.Colors.Length - 1)];
-            var material = GlowstickVisual.MakeMaterial(color, true, null, 3f);
+            var material = GlowstickVisual.MakeMaterial(color, true, null);
 
             var rod = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
             // Removes the primitive's collider so the rod has no physics presence.
