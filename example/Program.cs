@@ -206,6 +206,8 @@ public static class Program
         }
         foreach (Radio radio in UnityEngine.Object.FindObjectsByType<Radio>(FindObjectsSortMode.None))
             PrintRadio(radio);
+        if (Chainloader.PluginInfos.ContainsKey("dordator.radio"))
+            Console.WriteLine($"custom radio stations: {string.Join(", ", CustomRadio.Stations.Build().Select(s => s.nameKey))} (Count {CustomRadio.Stations.Count})");
         if (EventDirector.instance != null)
             Console.WriteLine("running events: " + string.Join(", ", EventDirector.instance.Running.Select(e => e.Id)));
     }

@@ -1,4 +1,5 @@
-// Stand-in for the game's boombox radio: four stations, a source, four station buttons. The
+// Stand-in for the game's boombox radio: four stations, a source, four station buttons; it
+// (re)starts the station when the station or its clip changes. The
 // station count 4 and the highest index 3 stand as literals where the plug-in's transpilers
 // expect them.
 using System;
@@ -39,7 +40,7 @@ public class Radio : MonoBehaviour
 
     private void Update()
     {
-        if (station == playing) return;
+        if (station == playing && source.clip == stations[station].clip) return;
         playing = station;
         source.clip = stations[station].clip;
         source.time = (float)StationPlayhead(station);

@@ -47,7 +47,8 @@ namespace Mirror
                 Debug.LogError("NetworkServer.Spawn: " + obj?.name + " has no NetworkIdentity.");
                 return;
             }
-            if (identity.netId != 0)
+            // Checked through spawned, not netId alone: a copy of a spawned object carries its netId.
+            if (NetworkClient.spawned.TryGetValue(identity.netId, out NetworkIdentity known) && known == identity)
             {
                 Debug.LogWarning("NetworkServer.Spawn: " + obj.name + " is already spawned (netId " + identity.netId + ").");
                 return;

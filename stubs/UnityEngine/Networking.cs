@@ -109,6 +109,7 @@ namespace UnityEngine.Networking
             if (_audioType != AudioType.OGGVORBIS)
                 return "Cannot decode the data as " + _audioType + " audio.";
             _clip = AudioClip.DecodeOggVorbis(data, out string error);
+            if (_clip != null) _clip.name = System.IO.Path.GetFileNameWithoutExtension(new Uri(request.url).LocalPath);
             return error;
         }
     }

@@ -47,7 +47,7 @@ namespace UnityEngine
             public float remainingLifetime;
         }
 
-        private readonly List<Particle> _particles = new List<Particle>();
+        private List<Particle> _particles = new List<Particle>();
 
         private float _duration = 5f;
         private bool _loop = true;
@@ -94,6 +94,12 @@ namespace UnityEngine
         public int particleCount => _particles.Count;
 
         public void Play() => isPlaying = true;
+
+        internal override void ResetForCopy()
+        {
+            base.ResetForCopy();
+            _particles = new List<Particle>();
+        }
 
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {

@@ -216,8 +216,9 @@ namespace UnityEngine
                 _block = null;
                 return;
             }
-            _block ??= new MaterialPropertyBlock();
-            _block.CopyFrom(properties);
+            var kept = new MaterialPropertyBlock();
+            kept.CopyFrom(properties);
+            _block = kept;
         }
 
         public void GetPropertyBlock(MaterialPropertyBlock dest)
@@ -227,6 +228,14 @@ namespace UnityEngine
         }
 
         public bool HasPropertyBlock() => _block != null;
+
+        internal override void ResetForCopy()
+        {
+            base.ResetForCopy();
+            _materials = (Material[])_materials.Clone();
+            _instance = null;
+            if (_block != null) SetPropertyBlock(_block);
+        }
     }
 
     public sealed class MeshRenderer : Renderer { }
@@ -436,6 +445,12 @@ namespace UnityEngine
         public LineAlignment alignment { get; set; }
         public LineTextureMode textureMode { get; set; }
         public Gradient colorGradient { get => _colorGradient.Copy(); set => _colorGradient = value.Copy(); }
+
+        internal override void ResetForCopy()
+        {
+            base.ResetForCopy();
+            _colorGradient = _colorGradient.Copy();
+        }
     }
 
     public sealed class LineRenderer : Renderer
@@ -463,6 +478,13 @@ namespace UnityEngine
 
         public void SetPosition(int index, Vector3 position) => _positions[index] = position;
         public Vector3 GetPosition(int index) => _positions[index];
+
+        internal override void ResetForCopy()
+        {
+            base.ResetForCopy();
+            _colorGradient = _colorGradient.Copy();
+            _positions = (Vector3[])_positions.Clone();
+        }
 
         private void SetEnds(Color start, Color end) => _colorGradient.SetKeys(
             new[] { new GradientColorKey(start, 0f), new GradientColorKey(end, 1f) },
