@@ -14,20 +14,21 @@ namespace CustomRadio
     // Other plug-ins patch Build and Count with Harmony; NoInlining keeps a call from skipping a patch.
     public static class Stations
     {
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static RadioStation[] Build() => new[]
-        {
-            new RadioStation { nameKey = "RADIO_1", volume = 1f },
-            new RadioStation { nameKey = "RADIO_2", volume = 1f },
-            new RadioStation { nameKey = "RADIO_3", volume = 1f },
-            new RadioStation { nameKey = "RADIO_4", volume = 1f },
-            new RadioStation { nameKey = "CUSTOM", volume = 1f },
-        };
+        private static readonly string[] Names = { "RADIO_1", "RADIO_2", "RADIO_3", "RADIO_4", "CUSTOM" };
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static RadioStation[] Build()
+        {
+            var stations = new RadioStation[Names.Length];
+            for (int i = 0; i < stations.Length; i++) stations[i] = new RadioStation { nameKey = Names[i], volume = 1f };
+            return stations;
+        }
+
+        // Counted apart from Build, so a patch of each keeps the two in step.
         public static int Count
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            get => Build().Length;
+            get => Names.Length;
         }
     }
 }
