@@ -5,6 +5,8 @@ using UnityEngine;
 
 public abstract class WorldEvent : MonoBehaviour
 {
+    // The scheduling fields are the game's; the rotation here reads only idOverride.
+#pragma warning disable CS0169, CS0649
     [SerializeField] private string idOverride;
     [SerializeField] private bool schedulable;
     [SerializeField] private float weight;
@@ -12,6 +14,7 @@ public abstract class WorldEvent : MonoBehaviour
     [SerializeField] private bool requiresWorkPhase;
     [SerializeField] private int minPlayers;
     [SerializeField] private bool canOverlap, canBeOverlapped, dayEvent;
+#pragma warning restore CS0169, CS0649
 
     public bool IsRunning { get; private set; }
 
