@@ -38,8 +38,7 @@ namespace BepInEx
     {
         protected BaseUnityPlugin()
         {
-            BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>()
-                ?? throw new InvalidOperationException(GetType().FullName + " has no BepInPlugin attribute.");
+            BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>();
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"));
         }

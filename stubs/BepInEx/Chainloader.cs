@@ -42,28 +42,10 @@ namespace BepInEx.Bootstrap
             foreach (Type type in pluginTypes)
             {
                 BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>();
-                if (!typeof(BaseUnityPlugin).IsAssignableFrom(type) || metadata == null)
-                {
-                    throw new ArgumentException(type.FullName + " is not a plug-in: it needs BaseUnityPlugin and [BepInPlugin].");
-                }
-                if (PluginInfos.ContainsKey(metadata.GUID))
-                {
-                    Log.LogWarning($"Skipping [{metadata.Name} {metadata.Version}]: {metadata.GUID} is already loaded.");
-                    continue;
-                }
-
                 var info = new PluginInfo { Metadata = metadata };
                 PluginInfos[metadata.GUID] = info;
-                try
-                {
-                    info.Instance = (BaseUnityPlugin)_manager.AddComponent(type);
-                    Log.LogInfo($"Loaded [{metadata.Name} {metadata.Version}]");
-                }
-                catch (Exception e)
-                {
-                    PluginInfos.Remove(metadata.GUID);
-                    Log.LogError($"Error loading [{metadata.Name} {metadata.Version}]: {e}");
-                }
+                info.Instance = (BaseUnityPlugin)_manager.AddComponent(type);
+                Log.LogInfo($"Loaded {metadata.Name} {metadata.Version}");
             }
         }
     }

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
 
 namespace BepInEx.Configuration
@@ -12,17 +13,21 @@ namespace BepInEx.Configuration
     public class ConfigFile
     {
         private readonly string _path;
-        // Every setting in file order, then in bind order: bound ones and ones only read from the file.
+        // Every setting in file order, then in bind order; the text is what the file holds or will.
         private readonly List<(string Section, string Key)> _order = new List<(string, string)>();
-        private readonly Dictionary<(string, string), string> _fileValues = new Dictionary<(string, string), string>();
+        private readonly Dictionary<(string, string), string> _values = new Dictionary<(string, string), string>();
         private readonly Dictionary<(string, string), ConfigEntryBase> _entries = new Dictionary<(string, string), ConfigEntryBase>();
 
         internal ConfigFile(string path)
         {
             _path = path;
-            if (File.Exists(path))
+            string section = "";
+            foreach (string line in File.Exists(path) ? File.ReadAllLines(path) : new string[0])
             {
-                Read(File.ReadAllLines(path));
+                string text = line.Trim();
+                int eq = text.IndexOf('=');
+                if (text.StartsWith("[") && text.EndsWith("]")) section = text.Substring(1, text.Length - 2).Trim();
+                else if (!text.StartsWith("#") && eq > 0) Set((section, text.Substring(0, eq).Trim()), text.Substring(eq + 1).Trim());
             }
         }
 
@@ -32,178 +37,69 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
             var id = (section, key);
-            if (_entries.TryGetValue(id, out ConfigEntryBase existing))
+            var entry = new ConfigEntry<T>(defaultValue, configDescription);
+            if (_values.TryGetValue(id, out string saved))
             {
-                return existing as ConfigEntry<T>
-                    ?? throw new ArgumentException($"[{section}] {key} is already bound as {existing.SettingType.Name}.");
-            }
-
-            Type type = typeof(T);
-            if (!type.IsEnum && !typeof(IConvertible).IsAssignableFrom(type))
-            {
-                throw new NotSupportedException("Settings of type " + type.Name + " are not supported.");
-            }
-
-            var entry = new ConfigEntry<T>(defaultValue, configDescription ?? new ConfigDescription(""));
-            if (_fileValues.TryGetValue(id, out string raw) && TryParse(raw, out T saved))
-            {
-                entry.Value = saved;
+                try
+                {
+                    entry.Value = (T)Convert.ChangeType(saved, typeof(T), CultureInfo.InvariantCulture);
+                }
+                catch (Exception e) when (e is FormatException || e is OverflowException)
+                {
+                    // An unreadable value gives way to the default.
+                }
             }
             _entries[id] = entry;
-            if (!_order.Contains(id))
-            {
-                _order.Add(id);
-            }
+            Set(id, Format(entry.Value));
             Save();
             return entry;
         }
 
-        private void Read(string[] lines)
+        private void Set((string, string) id, string value)
         {
-            string section = "";
-            foreach (string line in lines)
-            {
-                string text = line.Trim();
-                if (text.Length == 0 || text.StartsWith("#"))
-                {
-                    continue;
-                }
-                if (text.StartsWith("[") && text.EndsWith("]"))
-                {
-                    section = text.Substring(1, text.Length - 2).Trim();
-                    continue;
-                }
-                int eq = text.IndexOf('=');
-                if (eq <= 0)
-                {
-                    continue;
-                }
-                var id = (section, text.Substring(0, eq).Trim());
-                if (!_fileValues.ContainsKey(id))
-                {
-                    _order.Add(id);
-                }
-                _fileValues[id] = text.Substring(eq + 1).Trim();
-            }
+            if (!_values.ContainsKey(id)) _order.Add(id);
+            _values[id] = value;
         }
 
         private void Save()
         {
             var text = new StringBuilder();
-            var sections = new List<string>();
-            foreach (var id in _order)
-            {
-                if (!sections.Contains(id.Section))
-                {
-                    sections.Add(id.Section);
-                }
-            }
-            foreach (string section in sections)
+            foreach (string section in _order.Select(id => id.Section).Distinct())
             {
                 text.Append('[').Append(section).Append("]\n\n");
-                foreach (var id in _order)
+                foreach (var id in _order.Where(id => id.Section == section))
                 {
-                    if (id.Section != section)
-                    {
-                        continue;
-                    }
                     if (_entries.TryGetValue(id, out ConfigEntryBase entry))
-                    {
-                        foreach (string line in entry.Description.Description.Split('\n'))
-                        {
-                            text.Append("## ").Append(line.TrimEnd('\r')).Append('\n');
-                        }
-                        text.Append("# Setting type: ").Append(entry.SettingType.Name).Append('\n');
-                        text.Append("# Default value: ").Append(Format(entry.DefaultBoxed)).Append('\n');
-                        if (entry.Description.AcceptableValues != null)
-                        {
-                            text.Append("# ").Append(entry.Description.AcceptableValues.Describe()).Append('\n');
-                        }
-                        text.Append(id.Key).Append(" = ").Append(Format(entry.BoxedValue)).Append("\n\n");
-                    }
-                    else
-                    {
-                        text.Append(id.Key).Append(" = ").Append(_fileValues[id]).Append("\n\n");
-                    }
+                        text.Append("# ").Append(entry.Description.Description).Append('\n');
+                    text.Append(id.Key).Append(" = ").Append(_values[id]).Append("\n\n");
                 }
             }
             Directory.CreateDirectory(Path.GetDirectoryName(_path));
             File.WriteAllText(_path, text.ToString());
         }
 
-        internal static string Format(object value) => value switch
-        {
-            bool b => b ? "true" : "false",
-            IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
-            _ => value?.ToString() ?? "",
-        };
-
-        // Only enums and IConvertible types (bool, numbers, string) are bound, as checked in Bind.
-        private static bool TryParse<T>(string raw, out T value)
-        {
-            value = default;
-            try
-            {
-                Type type = typeof(T);
-                if (type.IsEnum)
-                {
-                    value = (T)Enum.Parse(type, raw, ignoreCase: true);
-                }
-                else
-                {
-                    value = (T)Convert.ChangeType(raw, type, CultureInfo.InvariantCulture);
-                }
-                return true;
-            }
-            catch (FormatException)
-            {
-                return false;
-            }
-            catch (OverflowException)
-            {
-                return false;
-            }
-            catch (ArgumentException)
-            {
-                return false;
-            }
-        }
+        private static string Format(object value) => value is bool b ? (b ? "true" : "false") : Convert.ToString(value, CultureInfo.InvariantCulture);
     }
 
-    /// <summary>The untyped part of a bound setting, used to write the file.</summary>
     public abstract class ConfigEntryBase
     {
         internal ConfigEntryBase(ConfigDescription description) => Description = description;
 
-        internal ConfigDescription Description { get; }
-        internal abstract Type SettingType { get; }
-        internal abstract object DefaultBoxed { get; }
-        internal abstract object BoxedValue { get; }
+        public ConfigDescription Description { get; }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
-        private readonly T _default;
         private T _value;
 
-        internal ConfigEntry(T defaultValue, ConfigDescription description) : base(description)
-        {
-            _default = defaultValue;
-            Value = defaultValue;
-        }
+        internal ConfigEntry(T defaultValue, ConfigDescription description) : base(description) => Value = defaultValue;
 
-        /// <summary>The saved value, or the default; always inside the acceptable values.</summary>
+        /// <summary>Always inside the acceptable values.</summary>
         public T Value
         {
             get => _value;
-            internal set => _value = Description.AcceptableValues != null
-                ? (T)Description.AcceptableValues.Clamp(value)
-                : value;
+            set => _value = Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
         }
-
-        internal override Type SettingType => typeof(T);
-        internal override object DefaultBoxed => _default;
-        internal override object BoxedValue => _value;
     }
 
     public class ConfigDescription
@@ -221,9 +117,6 @@ namespace BepInEx.Configuration
     public abstract class AcceptableValueBase
     {
         internal abstract object Clamp(object value);
-
-        /// <summary>A comment line for the config file.</summary>
-        internal abstract string Describe();
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
@@ -233,36 +126,10 @@ namespace BepInEx.Configuration
 
         public AcceptableValueRange(T minValue, T maxValue)
         {
-            if (minValue == null || maxValue == null)
-            {
-                throw new ArgumentNullException(minValue == null ? nameof(minValue) : nameof(maxValue));
-            }
-            if (minValue.CompareTo(maxValue) > 0)
-            {
-                throw new ArgumentException("minValue must not be greater than maxValue.");
-            }
             _min = minValue;
             _max = maxValue;
         }
 
-        internal override object Clamp(object value)
-        {
-            if (value is not T v)
-            {
-                throw new ArgumentException($"A {typeof(T).Name} range cannot hold {value?.GetType().Name ?? "null"}.");
-            }
-            if (_min.CompareTo(v) > 0)
-            {
-                return _min;
-            }
-            if (_max.CompareTo(v) < 0)
-            {
-                return _max;
-            }
-            return v;
-        }
-
-        internal override string Describe() =>
-            "Acceptable value range: From " + ConfigFile.Format(_min) + " to " + ConfigFile.Format(_max);
+        internal override object Clamp(object value) => _min.CompareTo(value) > 0 ? _min : _max.CompareTo(value) < 0 ? _max : value;
     }
 }

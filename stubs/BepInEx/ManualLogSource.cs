@@ -17,6 +17,6 @@ namespace BepInEx.Logging
         public void LogError(object data) => Write("Error", data);
 
         private void Write(string level, object data) =>
-            Console.Out.WriteLine("[{0,-7}:{1,7}] {2}", level, _sourceName, data);
+            Console.Out.WriteLine($"[{level}: {_sourceName}] {data}");
     }
 }

@@ -142,11 +142,11 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine("[Info   : Unity Log] " + message);
+        public static void Log(object message) => Console.WriteLine("[Info: Unity] " + message);
 
-        public static void LogWarning(object message) => Console.WriteLine("[Warning: Unity Log] " + message);
+        public static void LogWarning(object message) => Console.WriteLine("[Warning: Unity] " + message);
 
-        public static void LogError(object message) => Console.WriteLine("[Error  : Unity Log] " + message);
+        public static void LogError(object message) => Console.WriteLine("[Error: Unity] " + message);
 
         public static void LogException(Exception exception) => LogError(exception);
     }
