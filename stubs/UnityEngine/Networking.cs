@@ -57,7 +57,7 @@ namespace UnityEngine.Networking
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
             {
                 _outcome = Result.ConnectionError;
-                _error = "Cannot connect to destination host (" + e.Message + ")";
+                _error = "cannot read " + url + ": " + e.Message;
                 return;
             }
             string failure = _downloadHandler?.Receive(data);

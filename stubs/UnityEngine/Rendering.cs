@@ -273,27 +273,7 @@ namespace UnityEngine
         public int vertexCount => _vertices.Length;
         public Bounds bounds { get; set; }
 
-        public int[] triangles
-        {
-            get => (int[])_triangles.Clone();
-            set
-            {
-                if (value.Length % 3 != 0)
-                {
-                    Debug.LogError("Failed setting triangles. The number of supplied triangle indices must be a multiple of 3.");
-                    return;
-                }
-                foreach (int index in value)
-                {
-                    if (index < 0 || index >= _vertices.Length)
-                    {
-                        Debug.LogError("Failed setting triangles. Some indices are referencing out of bounds vertices.");
-                        return;
-                    }
-                }
-                _triangles = (int[])value.Clone();
-            }
-        }
+        public int[] triangles { get => (int[])_triangles.Clone(); set => _triangles = (int[])value.Clone(); }
 
         public void RecalculateBounds()
         {
