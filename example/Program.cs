@@ -153,7 +153,8 @@ public static class Program
     private static void PrintRadio(Radio radio)
     {
         AudioSource source = radio.Source;
-        Console.WriteLine($"radio: station {radio.Station} {radio.Current.nameKey} | clip {(source.clip != null ? source.clip.name : "none")} | playhead {radio.Playhead:0.0} | volume {source.volume:0.00}");
+        int lit = Array.FindIndex((GameObject[])AccessTools.Field(typeof(Radio), "buttons").GetValue(radio), b => b.activeSelf);
+        Console.WriteLine($"radio: station {radio.Station} {radio.Current.nameKey} | clip {(source.clip != null ? source.clip.name : "none")} | playhead {radio.Playhead:0.0} | volume {source.volume:0.00} | button {lit} lit");
     }
 
     private static void Status()
