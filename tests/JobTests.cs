@@ -1,5 +1,4 @@
 using System.Collections;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using HarmonyLib;
@@ -27,6 +26,10 @@ public class JobTests
         Assert.Contains(RavePlugin.Guid, Harmony.GetPatchInfo(AccessTools.Method(typeof(ConsoleApp), "ServerRun")).Owners);
         Lab.Run("console DANCEBREAK");
         Assert.Equal(5, Lab.All<GlowstickVisual>().Length); // the edited Glowsticks = 5
+        string without = Lab.Host("", "[Radio]\nRaveStation = false\n", "radio set 4\n");
+        Assert.Contains("Rave loaded.", without);
+        Assert.DoesNotContain("radio station hook", without);
+        Assert.Contains("radio: station 0 RADIO_1", without); // no fifth station to set
     }
 
     [Fact]
@@ -308,18 +311,9 @@ public class JobTests
     [Fact]
     public void J19_WithCustomRadioTheStationJoinsItsList()
     {
-        string dir = Directory.CreateTempSubdirectory().FullName;
-        var start = new ProcessStartInfo("dotnet", Path.Combine(System.AppContext.BaseDirectory, "example.dll") + " --custom-radio")
-        {
-            WorkingDirectory = dir,
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true,
-        };
-        using Process host = Process.Start(start);
-        host.StandardInput.Write("status\nquit\n");
-        string output = host.StandardOutput.ReadToEnd();
-        host.WaitForExit();
+        string output = Lab.Host("--custom-radio", "", "status\n");
         Assert.Contains("radio station hook installed (Custom Radio compatibility mode)", output);
         Assert.Contains("custom radio stations: RADIO_1, RADIO_2, RADIO_3, RADIO_4, CUSTOM, RAVE (Count 6)", output);
     }
+
 }

@@ -59,6 +59,26 @@ internal static class Lab
         return writer.ToString();
     }
 
+    /// <summary>Starts the start program in its own process and folder, with a config file and input.</summary>
+    public static string Host(string args, string config, string input)
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
+        File.WriteAllText(Path.Combine(dir, ConfigPath), config);
+        var start = new System.Diagnostics.ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "example.dll") + " " + args)
+        {
+            WorkingDirectory = dir,
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+        };
+        using var host = System.Diagnostics.Process.Start(start);
+        host.StandardInput.Write(input);
+        host.StandardInput.Close();
+        string output = host.StandardOutput.ReadToEnd();
+        host.WaitForExit();
+        return output;
+    }
+
     public static bool Raving => RavePlugin.IsRaving;
 
     public static T[] All<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None);
