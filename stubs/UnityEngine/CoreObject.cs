@@ -109,8 +109,6 @@ namespace UnityEngine
 
         public Transform transform => (Transform)components[0];
 
-        public GameObject gameObject => this;
-
         public bool activeSelf => _activeSelf;
 
         public bool activeInHierarchy => _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
@@ -148,16 +146,12 @@ namespace UnityEngine
 
         public Component GetComponent(Type type) => components.FirstOrDefault(c => type.IsInstanceOfType(c) && c);
 
-        public T[] GetComponents<T>() => components.Where(c => c is T && c).Cast<T>().ToArray();
-
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var found = new List<T>();
             Collect(this, includeInactive, found);
             return found.ToArray();
         }
-
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
 
@@ -297,12 +291,6 @@ namespace UnityEngine
         public void StopCoroutine(Coroutine routine)
         {
             if (routine != null) routine.finished = true;
-        }
-
-        public void StopAllCoroutines()
-        {
-            foreach (Coroutine c in EngineHost.Coroutines)
-                if (c.owner == this) c.finished = true;
         }
     }
 

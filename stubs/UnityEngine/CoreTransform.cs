@@ -21,10 +21,6 @@ namespace UnityEngine
 
         public Transform root => parent == null ? this : parent.root;
 
-        public int childCount => children.Count;
-
-        public Transform GetChild(int index) => children[index];
-
         public void SetParent(Transform parent) => SetParent(parent, true);
 
         public void SetParent(Transform parent, bool worldPositionStays)

@@ -6,8 +6,6 @@ using UnityEngine.Events;
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
-
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 }
 
@@ -27,10 +25,6 @@ namespace UnityEngine.SceneManagement
 
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
 
-        public static Scene GetActiveScene() { return _active; }
-
-        private static Scene _active;
-
         /// <summary>
         /// Every scene object not kept by DontDestroyOnLoad is destroyed, the scene's builder runs,
         /// then sceneLoaded fires.
@@ -40,8 +34,7 @@ namespace UnityEngine.SceneManagement
             foreach (GameObject go in EngineHost.GameObjects.ToArray())
                 if (go && go.transform.parent == null && !go.keptOnLoad && !go.isAsset) EngineHost.DestroyNow(go);
             if (Builders.TryGetValue(sceneName, out Action build)) build();
-            _active = new Scene { name = sceneName };
-            sceneLoaded?.Invoke(_active, LoadSceneMode.Single);
+            sceneLoaded?.Invoke(new Scene { name = sceneName }, LoadSceneMode.Single);
         }
     }
 }
