@@ -31,6 +31,12 @@ public static class Program
         plugins.Add(typeof(WelvoLix.RavePlugin));
         Chainloader.LoadPlugins(plugins.ToArray());
         LabScene.Register();
+        LoadLab();
+    }
+
+    /// <summary>The lab scene loads, the host starts, and the game runs a frame.</summary>
+    public static void LoadLab()
+    {
         SceneManager.LoadScene(LabScene.Name);
         NetworkServer.StartHost();
         EngineHost.Frame();

@@ -2,9 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using HarmonyLib;
-using Mirror;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using WelvoLix;
 using Xunit;
 
@@ -29,12 +27,7 @@ internal static class Lab
             LoadLog = Capture(() => Program.Start(false));
             return;
         }
-        Capture(() =>
-        {
-            SceneManager.LoadScene(LabScene.Name);
-            NetworkServer.StartHost();
-            EngineHost.Frame();
-        });
+        Capture(Program.LoadLab);
     }
 
     /// <summary>Runs start-program commands; returns what they printed and logged.</summary>
