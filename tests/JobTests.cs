@@ -1,6 +1,7 @@
 using System.Collections;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using HarmonyLib;
 using Mirror;
 using UnityEngine;
@@ -75,6 +76,8 @@ public class JobTests
         Assert.Contains(EventDirector.instance.Running, e => e is RaveEvent);
         Assert.Contains("already running; F9 ends it.", Lab.Run("key F10"));
         Lab.Run("key F9");
+        Assert.False(Lab.Raving);
+        Lab.Run("console DANCEBREAK", "wait 2", "key F9");
         Assert.False(Lab.Raving);
     }
 
@@ -311,9 +314,11 @@ public class JobTests
     [Fact]
     public void J19_WithCustomRadioTheStationJoinsItsList()
     {
-        string output = Lab.Host("--custom-radio", "", "status\n");
+        string output = Lab.Host("--custom-radio", "", "wait 5\nradio set 4\nradio use\nradio use\nstatus\n");
         Assert.Contains("radio station hook installed (Custom Radio compatibility mode)", output);
         Assert.Contains("custom radio stations: RADIO_1, RADIO_2, RADIO_3, RADIO_4, CUSTOM, RAVE (Count 6)", output);
+        Match rave = Regex.Match(output, @"radio: station 4 CUSTOM .*\nradio: station 5 RAVE \| clip (\S+) .*\nradio: station 0 RADIO_1 ");
+        Assert.Contains(rave.Groups[1].Value + ".ogg", RavePlugin.TrackFiles);
     }
 
 }

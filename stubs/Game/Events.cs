@@ -75,7 +75,7 @@ public class EventDirector : MonoBehaviour
 
     public void ServerEnd(WorldEvent evt)
     {
-        if (evt == null || !evt.IsRunning) return;
+        if (evt == null) return;
         _running.Remove(evt);
         evt.End();
     }
