@@ -64,6 +64,8 @@ namespace WelvoLix
             GameObject visual = new GameObject("GlowstickVisual");
             visual.transform.SetParent(root.transform, false);
 
+            // Clamped as SetColor does, so an unknown index builds in the last colour.
+            colorIndex = (byte)Mathf.Clamp((int)colorIndex, 0, RavePalette.Colors.Length - 1);
             _body = MakeMaterial(RavePalette.Colors[colorIndex], true, template);
             Material cap = MakeMaterial(new Color(0.025f, 0.028f, 0.034f), false, template);
 

@@ -40,6 +40,7 @@ namespace WelvoLix
             GameObject visual = new GameObject("NecklaceVisual");
             visual.transform.SetParent(root.transform, false);
 
+            colorIndex = (byte)Mathf.Clamp((int)colorIndex, 0, RavePalette.Colors.Length - 1);
             _ring = GlowstickVisual.MakeMaterial(RavePalette.Colors[colorIndex], true, template);
             // One ring mesh is shared by all necklaces. It has radius 0.13 and tube radius 0.009,
             // and lies flat in XZ because no rotation is applied.

@@ -28,8 +28,9 @@ namespace WelvoLix
             if (_root != null)
             {
                 // Destroying the root also destroys the attached RaveSignShow and RaveCartLights,
-                // whose OnDestroy handlers put the signs and cart materials back.
-                UnityEngine.Object.Destroy(_root);
+                // whose OnDestroy handlers put the signs and cart materials back at once, so a
+                // Begin right after finds the carts free.
+                UnityEngine.Object.DestroyImmediate(_root);
                 _root = null;
             }
         }
@@ -317,7 +318,7 @@ namespace WelvoLix
             // destroyed here for their materials to be restored.
             for (int i = 0; i < _bars.Count; i++)
                 if (_bars[i] != null)
-                    Destroy(_bars[i]);
+                    DestroyImmediate(_bars[i]);
         }
     }
 

@@ -566,7 +566,7 @@ namespace WelvoLix
 
         void PollMusicVolume()
         {
-            if (!_active || !_musicSuppressed || Time.time < _nextVolumePoll)
+            if (!_musicSuppressed || Time.time < _nextVolumePoll)
             {
                 return;
             }
@@ -601,12 +601,12 @@ namespace WelvoLix
         void ApplyMusicVolume()
         {
             float v = EffectiveMusicVolume();
-            if (_activeSource != null && _activeSource.isPlaying)
+            if (_crossfade == null && _fade == null && _activeSource != null && _activeSource.isPlaying)
             {
                 _activeSource.volume = v;
             }
-            // While a crossfade or fade runs, those routines set the volumes each frame, so only
-            // the active source is updated here.
+            // While a crossfade or fade runs, those routines set the volumes each frame, so no
+            // source is updated here.
             if (_crossfade == null && _fade == null)
             {
                 if (_sourceA != null && _sourceA.isPlaying)
@@ -1376,14 +1376,14 @@ namespace WelvoLix
                 _fade = null;
             }
 
+            _requestedTrack = -1;
+
             // Nothing audible to fade, so both sources are stopped at once.
             if (_activeSource == null || !_activeSource.isPlaying)
             {
                 StopSources();
                 return;
             }
-
-            _requestedTrack = -1;
 
             if (fade)
             {

@@ -588,7 +588,7 @@ public sealed class RavePlugin : BaseUnityPlugin
     // live. The comparison keeps the 0.5s poll from rewriting the mixer every pass.
     private void PollMusicVolume()
     {
-        if (!_active || !_musicSuppressed || Time.time < _nextVolumePoll)
+        if (!_musicSuppressed || Time.time < _nextVolumePoll)
         {
             return;
         }
@@ -618,7 +618,7 @@ public sealed class RavePlugin : BaseUnityPlugin
     private void ApplyMusicVolume()
     {
         float volume = EffectiveMusicVolume();
-        if (_activeSource != null && _activeSource.isPlaying)
+        if (_crossfade is null && _fade is null && _activeSource != null && _activeSource.isPlaying)
         {
             _activeSource.volume = volume;
         }
@@ -1331,6 +1331,7 @@ public sealed class RavePlugin : BaseUnityPlugin
         if (_crossfade != null) { StopCoroutine(_crossfade); _crossfade = null; }
         if (_fade != null) { StopCoroutine(_fade); _fade = null; }
 
+        _requestedTrack = -1;
         // With nothing audible there is nothing to fade, so both sources are cleared at once.
         if (_activeSource == null || !_activeSource.isPlaying)
         {
@@ -1338,7 +1339,6 @@ public sealed class RavePlugin : BaseUnityPlugin
             return;
         }
 
-        _requestedTrack = -1;
         if (fade)
         {
             _fade = StartCoroutine(FadeOutRoutine());

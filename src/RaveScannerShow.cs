@@ -252,6 +252,8 @@ public sealed class RaveScannerLaser : MonoBehaviour
     private readonly List<Beam> _beams = new();
     private Transform? _lens;
     private Transform? _orb;
+    private GameObject? _glow;
+    private Material? _orbMaterial;
     private Material? _material;
     private float _time;
     private int _lastMode = -1;
@@ -291,7 +293,9 @@ public sealed class RaveScannerLaser : MonoBehaviour
     private void AddLensGlow()
     {
         var lightObj = new GameObject("LensGlow");
+        // Under the lens, not this object, so OnDestroy removes it.
         lightObj.transform.SetParent(_lens!, worldPositionStays: false);
+        _glow = lightObj;
         var light = lightObj.AddComponent<Light>();
         light.type = LightType.Point;
         light.color = new Color(0.35f, 0.9f, 1f);
@@ -305,9 +309,22 @@ public sealed class RaveScannerLaser : MonoBehaviour
         orb.name = "LensOrb";
         orb.transform.SetParent(transform, worldPositionStays: false);
         orb.transform.localScale = Vector3.one * 0.1f;
-        orb.GetComponent<MeshRenderer>().sharedMaterial =
-            GlowstickVisual.MakeMaterial(new Color(0.4f, 0.95f, 1f), emissive: true);
+        _orbMaterial = GlowstickVisual.MakeMaterial(new Color(0.4f, 0.95f, 1f), emissive: true);
+        orb.GetComponent<MeshRenderer>().sharedMaterial = _orbMaterial;
         _orb = orb.transform;
+    }
+
+    /// <summary>
+    /// The lens glow lives outside this object and the materials were made here, so all of them
+    /// are destroyed with it.
+    /// </summary>
+    private void OnDestroy()
+    {
+        Destroy(_glow);
+        Destroy(_material);
+        Destroy(_orbMaterial);
+        for (int i = 0; i < _beams.Count; i++)
+            Destroy(_beams[i].Material);
     }
 
     private void Update()

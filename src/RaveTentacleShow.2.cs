@@ -95,23 +95,24 @@ public static class RaveTentacleShow
 
         private void Update()
         {
-            if (_evt == null || _director == null)
+            // End clears _event, so a starter still polling then stops without forcing it.
+            if (_evt == null || _director == null || _evt != _event)
             {
-                Destroy(this);
+                Destroy(gameObject);
                 return;
             }
 
             // Already running, so there is nothing left to force.
             if (_evt.IsRunning)
             {
-                Destroy(this);
+                Destroy(gameObject);
                 return;
             }
 
             if (Time.time > _deadline)
             {
                 Debug.Log("[Rave] tentacle event could not start (no usable egg recesses?).");
-                Destroy(this);
+                Destroy(gameObject);
                 return;
             }
 
@@ -120,7 +121,7 @@ public static class RaveTentacleShow
             {
                 _director.ServerForceRun(_evt, false);
                 Debug.Log("[Rave] tentacle event started non-aggressively.");
-                Destroy(this);
+                Destroy(gameObject);
             }
         }
     }

@@ -113,21 +113,22 @@ namespace WelvoLix
 
             private void Update()
             {
-                if (_evt == null || _director == null)
+                // End clears _event, so a starter still polling then stops without forcing it.
+                if (_evt == null || _director == null || _evt != _event)
                 {
-                    Destroy(this);
+                    Destroy(gameObject);
                     return;
                 }
                 // If the event is already running it is not forced a second time.
                 if (_evt.IsRunning)
                 {
-                    Destroy(this);
+                    Destroy(gameObject);
                     return;
                 }
                 if (Time.time > _deadline)
                 {
                     Debug.Log("[Rave] tentacle event could not start (no usable egg recesses?).");
-                    Destroy(this);
+                    Destroy(gameObject);
                     return;
                 }
 
@@ -135,7 +136,7 @@ namespace WelvoLix
                 {
                     _director.ServerForceRun(_evt, aggressive: false);
                     Debug.Log("[Rave] tentacle event started non-aggressively.");
-                    Destroy(this);
+                    Destroy(gameObject);
                 }
             }
         }

@@ -45,14 +45,14 @@ namespace WelvoLix
                 {
                     int a = majorIndex * (minorSegments + 1) + minorIndex;
                     // b is the same minor position on the next major ring. Each quad a, b, b+1,
-                    // a+1 becomes two triangles.
+                    // a+1 becomes two triangles, wound to face outwards along the normals.
                     int b = a + minorSegments + 1;
                     triangles[triangleIndex++] = a;
-                    triangles[triangleIndex++] = b;
                     triangles[triangleIndex++] = a + 1;
                     triangles[triangleIndex++] = b;
+                    triangles[triangleIndex++] = b;
+                    triangles[triangleIndex++] = a + 1;
                     triangles[triangleIndex++] = b + 1;
-                    triangles[triangleIndex++] = a + 1;
                 }
             }
             Mesh mesh = new Mesh { name = "RaveTorus" };

@@ -182,6 +182,16 @@ public class JobTests
         Assert.Null(flashlight.GetComponent<GlowstickVisual>());
         Lab.Run("wait 0.05");
         Assert.Equal("Lime Glowstick", flashlight.GetComponent<GlowstickVisual>().DisplayName);
+        // A colour past the palette shows its last colour, on a stick and on a necklace.
+        GameObject[] far = { new GameObject("Stick"), new GameObject("Necklace") };
+        for (byte kind = 0; kind < 2; kind++)
+        {
+            NetworkServer.Spawn(far[kind].AddComponent<NetworkIdentity>().gameObject);
+            NetworkServer.SendToAll(new RaveVisualMessage { netId = far[kind].GetComponent<NetworkIdentity>().netId, color = 200, kind = kind });
+        }
+        Lab.Run("wait 0.05");
+        Assert.Equal("Violet Glowstick", far[0].GetComponent<GlowstickVisual>().DisplayName);
+        Assert.Equal(RavePalette.Colors[^1], far[1].GetComponentInChildren<Light>(true).color);
     }
 
     [Fact]
@@ -230,6 +240,12 @@ public class JobTests
             return light.color;
         });
         Assert.Equal(RavePalette.Colors.OrderBy(c => c.ToString()), colours.OrderBy(c => c.ToString()));
+        // The ring's triangles face the way its normals point, outwards.
+        Mesh mesh = Lab.All<MeshFilter>().First(f => f.sharedMesh != null && f.sharedMesh.name == "RaveTorus").sharedMesh;
+        Vector3[] v = mesh.vertices, n = mesh.normals;
+        int[] t = mesh.triangles;
+        for (int i = 0; i < t.Length; i += 3)
+            Assert.True(Vector3.Dot(Vector3.Cross(v[t[i + 1]] - v[t[i]], v[t[i + 2]] - v[t[i]]), n[t[i]]) > 0f);
     }
 
     [Fact]
@@ -256,6 +272,9 @@ public class JobTests
         Assert.Same(bulb, RoofBar("GolfCartPreview").sharedMaterials[1]);
         var seen = Enumerable.Range(0, 20).Select(_ => { Lab.Run("wait 0.05"); return copy.GetColor("_OnColor"); }).Distinct().ToArray();
         Assert.Equal(3, seen.Length);
+        RaveLightShow.Begin(true, true); // a second start replaces the running show
+        Lab.Run("wait 0.05");
+        Assert.Equal("FlashBulb (RavePolice)", RoofBar("GolfCart").sharedMaterials[1].name);
         Lab.Run("wait 40");
         Assert.Same(bulb, RoofBar("GolfCart").sharedMaterials[1]);
     }
@@ -288,6 +307,7 @@ public class JobTests
         Assert.All(motors, m => Assert.True(m.VolumeRange == new Vector2(0.02f, 0.08f)));
         Lab.Run("wait 40");
         Assert.All(motors, m => Assert.Equal(new Vector2(0.2f, 0.8f), m.VolumeRange));
+        Assert.DoesNotContain(Lab.All<Light>(), l => l.name == "LensGlow");
     }
 
     [Fact]

@@ -49,6 +49,8 @@ namespace UnityEngine
             if (obj) EngineHost.PendingDestroys.Add(obj);
         }
 
+        public static void DestroyImmediate(Object obj) => EngineHost.DestroyNow(obj);
+
         public static void DontDestroyOnLoad(Object target)
         {
             GameObject go = target as GameObject ?? (target as Component)?.gameObject;
