@@ -66,7 +66,8 @@ public static class RaveScannerShow
 
     /// <summary>
     /// A root that was never created is skipped. Destroying the local root runs
-    /// RaveScannerNoise.OnDestroy, which puts the motor ranges back.
+    /// RaveScannerNoise.OnDestroy, which puts the motor ranges back at once, so a BeginLocal right
+    /// after saves the game's own ranges.
     /// </summary>
     public static void End()
     {
@@ -78,7 +79,7 @@ public static class RaveScannerShow
 
         if (_localRoot != null)
         {
-            Object.Destroy(_localRoot);
+            Object.DestroyImmediate(_localRoot);
             _localRoot = null;
         }
     }

@@ -305,6 +305,8 @@ public class JobTests
         Assert.Single(Lab.All<Transform>(), t => t.name == "LensOrb");
         BotMotorLoop[] motors = Lab.All<BotMotorLoop>();
         Assert.All(motors, m => Assert.True(m.VolumeRange == new Vector2(0.02f, 0.08f)));
+        RaveScannerShow.End(); // an end and a start in one frame
+        RaveScannerShow.BeginLocal();
         Lab.Run("wait 40");
         Assert.All(motors, m => Assert.Equal(new Vector2(0.2f, 0.8f), m.VolumeRange));
         Assert.DoesNotContain(Lab.All<Light>(), l => l.name == "LensGlow");
