@@ -65,7 +65,7 @@ namespace WelvoLix
             visual.transform.SetParent(root.transform, false);
 
             // Clamped as SetColor does, so an unknown index builds in the last colour.
-            colorIndex = (byte)Mathf.Clamp((int)colorIndex, 0, RavePalette.Colors.Length - 1);
+            colorIndex = (byte)Mathf.Clamp(colorIndex, 0, RavePalette.Colors.Length - 1);
             _body = MakeMaterial(RavePalette.Colors[colorIndex], true, template);
             Material cap = MakeMaterial(new Color(0.025f, 0.028f, 0.034f), false, template);
 
@@ -136,7 +136,7 @@ namespace WelvoLix
         private void SetColor(byte colorIndex)
         {
             // The byte is clamped into the palette, so an unknown index shows the last colour.
-            int index = Mathf.Clamp((int)colorIndex, 0, RavePalette.Colors.Length - 1);
+            int index = Mathf.Clamp(colorIndex, 0, RavePalette.Colors.Length - 1);
             _color = index;
             Color color = RavePalette.Colors[index];
             if (_body != null) SetMaterialColor(_body, color, true);

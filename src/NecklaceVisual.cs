@@ -40,7 +40,7 @@ namespace WelvoLix
             GameObject visual = new GameObject("NecklaceVisual");
             visual.transform.SetParent(root.transform, false);
 
-            colorIndex = (byte)Mathf.Clamp((int)colorIndex, 0, RavePalette.Colors.Length - 1);
+            colorIndex = (byte)Mathf.Clamp(colorIndex, 0, RavePalette.Colors.Length - 1);
             _ring = GlowstickVisual.MakeMaterial(RavePalette.Colors[colorIndex], true, template);
             // One ring mesh is shared by all necklaces. It has radius 0.13 and tube radius 0.009,
             // and lies flat in XZ because no rotation is applied.
@@ -69,7 +69,7 @@ namespace WelvoLix
         {
             // Clamped the same way as the glowstick, so an out-of-range index shows the last
             // palette colour.
-            int index = Mathf.Clamp((int)colorIndex, 0, RavePalette.Colors.Length - 1);
+            int index = Mathf.Clamp(colorIndex, 0, RavePalette.Colors.Length - 1);
             _color = index;
             Color color = RavePalette.Colors[index];
             if (_ring != null) GlowstickVisual.SetMaterialColor(_ring, color, true);

@@ -219,7 +219,7 @@ public sealed class RavePlugin : BaseUnityPlugin
                 if (regOk && dirOk)
                 {
                     EventDirector.instance.ServerForceRun(
-                        (WorldEvent)RaveEventRegistration.Instance,
+                        RaveEventRegistration.Instance,
                         sendMessage: false);
                 }
                 else
@@ -1225,7 +1225,7 @@ public sealed class RavePlugin : BaseUnityPlugin
         source.volume = EffectiveMusicVolume();
         source.Play();
         _musicLoad = null;
-        Log?.LogInfo($"[Rave] music playing: {TrackFiles[Mathf.Clamp((int)track, 0, TrackFiles.Length - 1)]}");
+        Log?.LogInfo($"[Rave] music playing: {TrackFiles[Mathf.Clamp(track, 0, TrackFiles.Length - 1)]}");
     }
 
     // Three-second smooth fade between the two loops.
@@ -1381,7 +1381,7 @@ public sealed class RavePlugin : BaseUnityPlugin
         while (_active)
         {
             // Wait for the current loop to nearly end.
-            int ti = Mathf.Clamp((int)_track, 0, TrackLengths.Length - 1);
+            int ti = Mathf.Clamp(_track, 0, TrackLengths.Length - 1);
             float length = TrackLengths[ti];
             // This schedules the next crossfade to finish just before the loop wraps. For the
             // first track that is 186.9 - 3 - 0.2 = 183.7 seconds. The wait never drops below 1
@@ -1410,7 +1410,7 @@ public sealed class RavePlugin : BaseUnityPlugin
     private IEnumerator LoadClip(byte track, System.Action<AudioClip> result)
     {
         // The index is clamped so an out-of-range byte from the network still maps to a real file.
-        int index = Mathf.Clamp((int)track, 0, TrackFiles.Length - 1);
+        int index = Mathf.Clamp(track, 0, TrackFiles.Length - 1);
         string path = Path.Combine(PluginDirectory, "audio", TrackFiles[index]);
         if (!File.Exists(path))
         {
