@@ -1,9 +1,7 @@
-using System;
 using System.Collections.Generic;
 using HarmonyLib;
 using Mirror;
 using UnityEngine;
-using UnityEngine.Networking;
 
 namespace WelvoLix
 {
