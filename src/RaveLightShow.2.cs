@@ -76,8 +76,7 @@ namespace WelvoLix
                     Mathf.RoundToInt(pos.y * 2f) + "_" +
                     Mathf.RoundToInt(pos.z * 2f);
 
-                SignGroup g;
-                if (!byCell.TryGetValue(cell, out g))
+                if (!byCell.TryGetValue(cell, out SignGroup g))
                 {
                     g = new SignGroup();
                     byCell[cell] = g;

@@ -215,10 +215,9 @@ namespace WelvoLix
                 return true;
             }
 
-            double offset;
             // The position comes from game time alone, so every instance reading the same time
             // lands on the same track and offset.
-            var clip = ClipAt(GameTime.Now, out offset);
+            var clip = ClipAt(GameTime.Now, out double offset);
             if (clip == null)
             {
                 return true;
@@ -248,10 +247,9 @@ namespace WelvoLix
                 return;
             }
 
-            double unused;
             // Rebinding every frame moves the slot on to the next track when a track boundary is
             // crossed.
-            var clip = ClipAt(GameTime.Now, out unused);
+            var clip = ClipAt(GameTime.Now, out _);
             if (clip != null && stations[stations.Length - 1].clip != clip)
             {
                 stations[stations.Length - 1].clip = clip;
