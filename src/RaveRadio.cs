@@ -33,8 +33,8 @@ public static class RaveRadio
             else
             {
                 var source = SourceField?.GetValue(radios[i]) as AudioSource;
-                if (source is not null & muted)
-                    source!.volume = 0f;
+                if (source is not null && muted)
+                    source.volume = 0f;
             }
         }
 
