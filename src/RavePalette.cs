@@ -70,8 +70,7 @@ namespace WelvoLix
             _sprites = new Sprite[RavePalette.Names.Length];
             for (int i = 0; i < RavePalette.Names.Length; i++)
             {
-                var resource = "WelvoLix.icons." + "glowstick-"
-                    + RavePalette.Names[i].ToLowerInvariant() + ".png";
+                var resource = "WelvoLix.icons.glowstick-" + RavePalette.Names[i].ToLowerInvariant() + ".png";
                 try
                 {
                     using (var stream = assembly.GetManifestResourceStream(resource))
@@ -118,7 +117,7 @@ namespace WelvoLix
                     Debug.LogWarning("[Rave] icon load failed (" + resource + "): " + e.Message);
                 }
             }
-            Debug.Log("[Rave] glowstick icons loaded: " + Count().ToString());
+            Debug.Log("[Rave] glowstick icons loaded: " + Count());
         }
 
         private static int Count()

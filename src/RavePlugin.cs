@@ -887,10 +887,10 @@ public sealed class RavePlugin : BaseUnityPlugin
     // The party table's pizza spots and hat spots. If one of the two lists is missing, its
     // counterpart fills in. If the game has neither, the rave falls back to spawning around
     // the player.
-    internal static bool TryGetTablePoints(out System.Collections.Generic.List<Vector3> stickPoints, out System.Collections.Generic.List<Vector3> hatPoints)
+    internal static bool TryGetTablePoints(out List<Vector3> stickPoints, out List<Vector3> hatPoints)
     {
-        stickPoints = new System.Collections.Generic.List<Vector3>();
-        hatPoints = new System.Collections.Generic.List<Vector3>();
+        stickPoints = new List<Vector3>();
+        hatPoints = new List<Vector3>();
 
         var events = FindObjectsByType<PizzaPartyEvent>(FindObjectsInactive.Include, FindObjectsSortMode.None);
         if (events.Length == 0)
