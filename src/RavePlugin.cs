@@ -45,7 +45,7 @@ public sealed class RavePlugin : BaseUnityPlugin
         283.44f, // i-dream-of-eggs
     };
     /// <summary>
-    /// This is shared by the fade-out and by the track timer's early start.
+    /// This is shared by the crossfade, the fade-out and the track timer's early start.
     /// </summary>
     private const float CrossfadeSeconds = 3f;
     internal static RavePlugin Instance;
@@ -1285,9 +1285,6 @@ public sealed class RavePlugin : BaseUnityPlugin
     private IEnumerator CrossfadeRoutine(AudioSource next)
     {
         AudioSource old = _activeSource;
-        // This local constant shadows the class field of the same name, so changing the field
-        // alters the fade-out and the track schedule but not this crossfade's length.
-        const float CrossfadeSeconds = 3f;
         float time = 0f;
 
         while (time < CrossfadeSeconds && next != null)
