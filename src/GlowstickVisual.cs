@@ -203,9 +203,8 @@ namespace WelvoLix
             if (material.HasProperty("_Color")) material.SetColor("_Color", Color.white);
             if (material.HasProperty("_BaseColor")) material.SetColor("_BaseColor", Color.white);
             // These are URP Lit/Unlit properties. _Surface 1 selects transparent and _Blend 0
-            // alpha blending, and queue 3000 is the transparent queue, so the alpha fade is
-            // actually visible.
-            if (material.HasProperty("_Surface")) { material.SetFloat("_Surface", 1f); material.SetFloat("_Blend", 0f); material.renderQueue = 3000; material.EnableKeyword("_SURFACE_TYPE_TRANSPARENT"); }
+            // alpha blending, and the transparent queue makes the alpha fade actually visible.
+            if (material.HasProperty("_Surface")) { material.SetFloat("_Surface", 1f); material.SetFloat("_Blend", 0f); material.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent; material.EnableKeyword("_SURFACE_TYPE_TRANSPARENT"); }
             return material;
         }
 

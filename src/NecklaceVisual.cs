@@ -87,7 +87,7 @@ namespace WelvoLix
             Material material = new Material(shader);
             if (material.HasProperty("_Color")) material.SetColor("_Color", Color.white);
             if (material.HasProperty("_BaseColor")) material.SetColor("_BaseColor", Color.white);
-            if (material.HasProperty("_Surface")) { material.SetFloat("_Surface", 1f); material.SetFloat("_Blend", 0f); material.renderQueue = 3000; material.EnableKeyword("_SURFACE_TYPE_TRANSPARENT"); }
+            if (material.HasProperty("_Surface")) { material.SetFloat("_Surface", 1f); material.SetFloat("_Blend", 0f); material.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent; material.EnableKeyword("_SURFACE_TYPE_TRANSPARENT"); }
             return material;
         }
     }

@@ -188,7 +188,7 @@ internal static class RaveBubbles
         _material.SetColor("_BaseColor", Color.white);
         _material.color = Color.white;
         // URP particle shaders need their transparency set explicitly; without it the bubbles
-        // render opaque. Queue 3000 is the transparent queue.
+        // render opaque.
         if (shader.name.StartsWith("Universal Render Pipeline", System.StringComparison.Ordinal))
         {
             _material.SetFloat("_Surface", 1f);        // transparent
@@ -197,7 +197,7 @@ internal static class RaveBubbles
             _material.SetFloat("_DstBlend", (float)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);
             _material.SetFloat("_ZWrite", 0f);
             _material.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
-            _material.renderQueue = 3000;
+            _material.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent;
         }
         return _material;
     }
