@@ -459,9 +459,8 @@ internal sealed class RaveBubbleEmitter : MonoBehaviour
         parameters.velocity = new Vector3(Random.Range(-0.07f, 0.07f), -Random.Range(0.6f, 1.1f), Random.Range(-0.07f, 0.07f));
         parameters.startLifetime = Random.Range(RaveBubbles.MinLifetime, RaveBubbles.MaxLifetime);
         // A few big ones among the many small ones — scale variety without needing a mesh.
-        float roll = Random.value;
         // 18% of bubbles are large.
-        parameters.startSize = roll < 0.18f ? Random.Range(0.85f, 1.45f) : Random.Range(0.2f, 0.75f);
+        parameters.startSize = Random.value < 0.18f ? Random.Range(0.85f, 1.45f) : Random.Range(0.2f, 0.75f);
         parameters.startColor = Color.Lerp(new Color(1f, 0.8f, 0.9f, 1f), new Color(0.93f, 0.82f, 1f, 1f), Random.value);
         _particles.Emit(parameters, 1);
         _emitted++;
