@@ -483,7 +483,7 @@ public sealed class RaveScannerLaser : MonoBehaviour
 
         // Set both colour properties so either shader variant picks up the beam colour.
         beam.Material!.SetColor("_BaseColor", color);
-        beam.Material!.SetColor("_Color", color);
+        beam.Material.SetColor("_Color", color);
         // Vertex colours stay white and only fade the alpha from 0.95 at the lens to 0.08 at the
         // far end.
         beam.Line.startColor = new Color(1f, 1f, 1f, 0.95f);
